@@ -1,0 +1,1 @@
+// Stand-in for the service's store module.
