@@ -41,6 +41,8 @@ public static class QuataliaLocalQuoteTool
 
             ProcessStartInfo psi = new ProcessStartInfo(url);
             psi.UseShellExecute = true;
+            // Mono finds xdg-open for a URL but never runs it, so on Unix it is started directly.
+            if (Environment.OSVersion.Platform == PlatformID.Unix) psi = new ProcessStartInfo("xdg-open", url) { UseShellExecute = false };
             Process.Start(psi);
         }
         catch (Exception ex)
