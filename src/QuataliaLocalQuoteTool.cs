@@ -261,8 +261,9 @@ public static class QuataliaLocalQuoteTool
         psi.UseShellExecute = false;
         psi.CreateNoWindow = true;
         psi.WindowStyle = ProcessWindowStyle.Hidden;
-        psi.RedirectStandardOutput = true;
-        psi.RedirectStandardError = true;
+        // Nothing reads the service's output, and a full or closed pipe would stall or end it.
+        psi.RedirectStandardOutput = false;
+        psi.RedirectStandardError = false;
         psi.EnvironmentVariables["PORT"] = port.ToString();
         psi.EnvironmentVariables["QUATALIA_APP_ROOT"] = appDir;
         psi.EnvironmentVariables["QUATALIA_LOCAL_QUOTE_HOME"] = Path.Combine(appDir, "data");

@@ -15,7 +15,8 @@ sleep 1
 
 # PIDs listening on the launcher's ports, or on the one port given.
 listeners() { ss -Hltnp "sport >= :${1:-5328} and sport <= :${1:-5358}" | sed -n 's/.*pid=\([0-9]*\).*/\1/p'; }
-# A launcher that hangs on an error box is stopped rather than holding the run.
+# A launcher that hangs on an error box is stopped rather than holding the run. The service it starts
+# keeps the launcher's output, so that goes to a file and not to a pipe that waits for the service.
 launch() { timeout 60 mono "$1/JalteTro.exe"; }
 health() { curl -fsS "http://127.0.0.1:$1/api/health"; }
 result() { if [ "$2" = 0 ]; then pass=$((pass + 1)); echo "ok - $1"; else fail=$((fail + 1)); echo "FAIL - $1"; fi; }
@@ -39,17 +40,17 @@ node -e "require('http').createServer((q, s) => s.end('not the service')).listen
 foreign=$!
 pids+=($foreign)
 until curl -s -o /dev/null http://127.0.0.1:5328; do sleep 0.1; done
-out=$(launch "$OUT")
-[ $? = 0 ] && grep -qF "http://127.0.0.1:5329/?build=stub-1&t=" <<<"$out" && grep -qx "JalteTro Quote Tool" <<<"$out" \
+launch "$OUT" >"$TMP/start"
+[ $? = 0 ] && grep -qF "http://127.0.0.1:5329/?build=stub-1&t=" "$TMP/start" && grep -qx "JalteTro Quote Tool" "$TMP/start" \
   && health 5329 | grep -qF "\"buildId\":\"stub-1\",\"appRoot\":\"$OUT\"" && kill -0 $foreign
 result "start: skips a foreign listener, starts the service on 5329 and opens its page" $?
 
 service=$(listeners 5329)
-out=$(launch "$OUT")
-[ $? = 0 ] && grep -qF "http://127.0.0.1:5329/?build=stub-1&t=" <<<"$out" && [ "$(listeners 5329)" = "$service" ] \
+launch "$OUT" >"$TMP/reuse"
+[ $? = 0 ] && grep -qF "http://127.0.0.1:5329/?build=stub-1&t=" "$TMP/reuse" && [ "$(listeners 5329)" = "$service" ] \
   && [ "$(listeners | sort)" = "$(printf '%s\n' $foreign $service | sort)" ]
 result "reuse: opens the running service again and starts no other" $?
-kill $foreign $service
+kill $(listeners)
 while [ -n "$(listeners)" ]; do sleep 0.1; done
 
 copy_app "$TMP/old"

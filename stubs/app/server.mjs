@@ -10,6 +10,8 @@ const appRoot = path.resolve(process.env.QUATALIA_APP_ROOT || '.').replace(/[\\/
 const buildId = JSON.parse(fs.readFileSync(path.join(appRoot, 'build-info.json'), 'utf8')).buildId;
 
 http.createServer((req, res) => {
+  // Logs each request to its output, as the service does.
+  console.log(req.method, req.url);
   if (req.url === '/api/health') {
     res.writeHead(200, { 'Content-Type': 'application/json' });
     res.end(JSON.stringify({ service: 'jaltetro', buildId, appRoot }));
