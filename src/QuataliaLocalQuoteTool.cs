@@ -147,7 +147,7 @@ public static class QuataliaLocalQuoteTool
         {
             ProcessStartInfo psi = new ProcessStartInfo();
             psi.FileName = "netstat.exe";
-            psi.Arguments = "-ano -p tcp";
+            psi.Arguments = "-ano";
             psi.UseShellExecute = false;
             psi.CreateNoWindow = true;
             psi.RedirectStandardOutput = true;
