@@ -19,8 +19,7 @@ public static class QuataliaLocalQuoteTool
     {
         try
         {
-            string appDir = AppDomain.CurrentDomain.BaseDirectory;
-            string root = appDir;
+            string root = AppDomain.CurrentDomain.BaseDirectory;
             string node = Path.Combine(root, "runtime", "node.exe");
             string server = Path.Combine(root, "server.mjs");
             ValidateLocalBundle(root, node, server);
