@@ -18,7 +18,7 @@ listeners() { ss -Hltnp "sport >= :${1:-5328} and sport <= :${1:-5358}" | sed -n
 # A launcher that hangs on an error box is stopped rather than holding the run. The service it starts
 # keeps the launcher's output, so that goes to a file and not to a pipe that waits for the service.
 # The browser stand-in can still be printing when the launcher exits, so it is waited for.
-launch() { timeout 60 mono "$1/JalteTro.exe"; set -- $?; while pgrep -f stubs/xdg-open >/dev/null; do sleep 0.1; done; return $1; }
+launch() { timeout 60 mono "$1/JalteTro.exe"; local code=$?; while pgrep -f stubs/xdg-open >/dev/null; do sleep 0.1; done; return $code; }
 health() { curl -fsS "http://127.0.0.1:$1/api/health"; }
 result() { if [ "$2" = 0 ]; then pass=$((pass + 1)); echo "ok - $1"; else fail=$((fail + 1)); echo "FAIL - $1"; fi; }
 # An app folder copy with its own exe; node_modules is linked, not copied.
